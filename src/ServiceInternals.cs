@@ -79,7 +79,7 @@ namespace PressureService
                 // This is the single mask bit for this CPU, so CPU 3 gives 8. It becomes the
                 // worker's affinity mask, and only CPUs present in the system mask get a worker.
                 long bit = (sys & (1L << CPU));
-                if (bit >= 1)
+                if (bit != 0)
                 {
                     // cores counts only the threads started, so the list stays packed.
                     list[cores] = new Thread(new ParameterizedThreadStart(DoWork));
