@@ -101,7 +101,7 @@ namespace PressureService
             ProcessThread pThread;
             int cycle;
             float ratio;
-            Stopwatch omegatron;
+            Stopwatch stopwatch;
             Int64 time;
 
             // Finds the ProcessThread for this OS thread so that it can be pinned to its one core.
@@ -118,8 +118,8 @@ namespace PressureService
                     // ratio.
                     ratio = GlobalSettings.getRatio(GetCurrentProcessorNumber());
                     time = 0;
-                    omegatron = new Stopwatch();
-                    omegatron.Start();
+                    stopwatch = new Stopwatch();
+                    stopwatch.Start();
                     while (true)
                     {
                         cycle++;
@@ -128,7 +128,7 @@ namespace PressureService
                         if (cycle > GlobalSettings.getCycles())
                         {
                             ratio = GlobalSettings.getRatio(GetCurrentProcessorNumber());
-                            time = omegatron.ElapsedMilliseconds;
+                            time = stopwatch.ElapsedMilliseconds;
                             // Because it's better to sleep for a bit than barely compute anything.
                             if (ratio < 0.01f)
                             {
@@ -145,8 +145,8 @@ namespace PressureService
                             }
                             // The restart means the next measurement counts only spinning, not the
                             // sleep.
-                            omegatron.Reset();
-                            omegatron.Start();
+                            stopwatch.Reset();
+                            stopwatch.Start();
                             cycle = 0;
                         }
                     }
