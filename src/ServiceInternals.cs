@@ -194,13 +194,13 @@ namespace PressureService
                     {
                         using (StreamReader reader = new StreamReader(pipeStream))
                         {
-                            string temp;
-                            while ((temp = reader.ReadLine()) != null)
+                            string line;
+                            while ((line = reader.ReadLine()) != null)
                             {
                                 try
                                 {
                                     // Lines without both fields are skipped.
-                                    string[] vals = temp.Split(' ');
+                                    string[] vals = line.Split(' ');
                                     // Commands come one per line, with the fields separated by a
                                     // single space.
                                     if (vals.Length < 2)
