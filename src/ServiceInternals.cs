@@ -98,7 +98,6 @@ namespace PressureService
         {
             object[] paramList = (object[])parameters;
             Int64 selectedCore = (Int64)paramList[0];
-            ProcessThread pThread;
             int cycle;
             float ratio;
             Stopwatch stopwatch;
@@ -107,12 +106,10 @@ namespace PressureService
             // Finds the ProcessThread for this OS thread so that it can be pinned to its one core.
             foreach (ProcessThread currentProcThread in Process.GetCurrentProcess().Threads)
             {
-                int i = GetCurrentThreadId();
-                if (i == currentProcThread.Id)
+                if (GetCurrentThreadId() == currentProcThread.Id)
                 {
                     // Selected thread
-                    pThread = currentProcThread;
-                    pThread.ProcessorAffinity = (IntPtr)selectedCore;
+                    currentProcThread.ProcessorAffinity = (IntPtr)selectedCore;
                     cycle = 0;
                     // Once the thread is pinned, the current processor number selects this core's
                     // ratio.
