@@ -30,7 +30,7 @@ namespace PressureService
             private static int cycles;
             public static void init()
             {
-                for (int i = 0; i < 1024; i++)
+                for (int i = 0; i < percentages.Length; i++)
                 {
                     percentages[i] = 1.0f;
                 }
@@ -44,7 +44,7 @@ namespace PressureService
                     return;
                 }
                 // An id outside the array is ignored. A val of 50 stores 0.5.
-                percentages[id] = ((float)val) * 0.01f;
+                percentages[id] = val * 0.01f;
             }
             public static float getRatio(int id)
             {
