@@ -64,8 +64,8 @@ namespace PressureService
         {
             GlobalSettings.init();
 
-            Thread pipeThreadEntryPoint = new Thread(new ParameterizedThreadStart(pipeThreadWatcher));
-            pipeThreadEntryPoint.Start();
+            Thread pipeWatcherThread = new Thread(new ParameterizedThreadStart(pipeThreadWatcher));
+            pipeWatcherThread.Start();
             Int64 proc = 0;
             Int64 sys = 0;
             int CPU = 0;
